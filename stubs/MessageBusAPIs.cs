@@ -96,6 +96,7 @@ namespace RTX64MessageBusManaged
         /// </summary>
         public static void RtmbRecieve(int[] subsystemIds, out RTMB_MESSAGE_TYPE type, out int subsystemId, out byte[] data)
         {
+            var folders = subsystemIds.Select(id => new { id, folder = SubsystemDir(id) }).ToArray();
             int handle;
             lock (HandleLock)
             {
@@ -111,8 +112,8 @@ namespace RTX64MessageBusManaged
                         throw new ObjectDisposedException("RTX64MessageBus", "The message bus was closed.");
                 }
 
-                var oldest = subsystemIds
-                    .SelectMany(id => Directory.GetFiles(SubsystemDir(id), "*" + MessageExtension).Select(file => new { id, file }))
+                var oldest = folders
+                    .SelectMany(bus => Directory.GetFiles(bus.folder, "*" + MessageExtension).Select(file => new { bus.id, file }))
                     .OrderBy(message => Path.GetFileName(message.file), StringComparer.Ordinal)
                     .FirstOrDefault();
                 if (oldest != null)

@@ -93,7 +93,7 @@ namespace RennoLix.RTX64.Utility
         {
             var rtx64Common = Environment.GetEnvironmentVariable("RTX64Common");
             if (string.IsNullOrWhiteSpace(rtx64Common))
-                rtx64Common = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "RTX64COMMON", string.Empty);
+                rtx64Common = RTX64Registry.ReadRegistry(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "RTX64COMMON") as string;
             if (string.IsNullOrWhiteSpace(rtx64Common))
                 return false;
 
