@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -162,15 +163,24 @@ namespace Rtx64SystemTrayApp.Tests
         }
 
         /// <summary>
-        /// The balloons that the tray shows: title, text and icon.
+        /// The balloons that the tray shows: title, text and icon. They are read off each balloon's
+        /// window (under Mono, a form in Application.OpenForms that keeps them as they were at the
+        /// call), since the monitor writes ni's balloon fields again on every pass.
         /// </summary>
         private static List<Tuple<string, string, ToolTipIcon>> Balloons(TrayFixture tray)
         {
             var balloons = new List<Tuple<string, string, ToolTipIcon>>();
+            Func<Form[]> windows = () =>
+            {
+                lock (Application.OpenForms)
+                    return Application.OpenForms.Cast<Form>().Where(form => form.GetType().Name == "BalloonWindow").ToArray();
+            };
+            var seen = new HashSet<Form>(windows());
+            T Field<T>(Form window, string name) => (T)window.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
             tray.NotifyIcon.BalloonTipShown += (sender, e) =>
             {
-                lock (balloons)
-                    balloons.Add(Tuple.Create(tray.NotifyIcon.BalloonTipTitle, tray.NotifyIcon.BalloonTipText, tray.NotifyIcon.BalloonTipIcon));
+                foreach (var window in windows().Where(seen.Add))
+                    balloons.Add(Tuple.Create(Field<string>(window, "title"), Field<string>(window, "text"), Field<ToolTipIcon>(window, "icon")));
             };
             return balloons;
         }
