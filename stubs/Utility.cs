@@ -23,11 +23,7 @@ namespace RennoLix.RTX64.Utility
         /// </summary>
         public static void GetRtx64Dir(StringBuilder dir, ref int size)
         {
-            var rtx64Dir = Environment.GetEnvironmentVariable("Rtx64Dir");
-            if (string.IsNullOrWhiteSpace(rtx64Dir))
-                rtx64Dir = RTX64Registry.ReadRegistry(Registry.LocalMachine, @"SOFTWARE\RennoLix\RTX64", "RTX64DIR") as string;
-
-            rtx64Dir = WithBackslash(rtx64Dir);
+            var rtx64Dir = WithBackslash(EnvironmentOrRegistry("Rtx64Dir", @"SOFTWARE\RennoLix\RTX64", "RTX64DIR"));
             dir.Clear().Append(rtx64Dir);
             size = rtx64Dir.Length;
         }
@@ -91,9 +87,7 @@ namespace RennoLix.RTX64.Utility
         /// </summary>
         private static bool OpenInHelpViewer(string help, string topic)
         {
-            var rtx64Common = Environment.GetEnvironmentVariable("RTX64Common");
-            if (string.IsNullOrWhiteSpace(rtx64Common))
-                rtx64Common = RTX64Registry.ReadRegistry(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "RTX64COMMON") as string;
+            var rtx64Common = EnvironmentOrRegistry("RTX64Common", @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "RTX64COMMON");
             if (string.IsNullOrWhiteSpace(rtx64Common))
                 return false;
 
@@ -111,6 +105,15 @@ namespace RennoLix.RTX64.Utility
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The environment variable, else the string value under HKLM\subKey.
+        /// </summary>
+        private static string EnvironmentOrRegistry(string variable, string subKey, string valueName)
+        {
+            var value = Environment.GetEnvironmentVariable(variable);
+            return string.IsNullOrWhiteSpace(value) ? RTX64Registry.ReadRegistry(Registry.LocalMachine, subKey, valueName) as string : value;
         }
 
         private static string WithBackslash(string folder)
