@@ -118,7 +118,7 @@ namespace RTX64Welcome {
                     WebProxy proxy;
                     proxy = new WebProxy
                     {
-                        Address = new Uri("http://" + httpProxy),
+                        Address = new Uri(httpProxy.Contains("://") ? httpProxy : "http://" + httpProxy),
                     };
                     if (!string.IsNullOrEmpty(proxyCredentials))
                     {
@@ -381,8 +381,9 @@ namespace RTX64Welcome {
                 return;
             }
 
-            // DragMove needs the left button to be down, so right-button presses return here.
-            if (e.RightButton == MouseButtonState.Pressed)
+            // DragMove needs the left button to be down, so presses without it, and right-button
+            // presses, return here.
+            if (e.RightButton == MouseButtonState.Pressed || e.LeftButton != MouseButtonState.Pressed)
                 return;
             DragMove();
         }
