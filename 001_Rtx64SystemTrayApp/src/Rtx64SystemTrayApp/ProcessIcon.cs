@@ -66,7 +66,8 @@ namespace Rtx64SystemTrayApp
             ni.Visible = true;
             ni.ContextMenuStrip = new ContextMenus().Create();
             // The receive thread is started here and again by the monitor when the message bus
-            // comes back, so this field can point to a newer thread later.
+            // comes back, so this field can point to a newer thread later. A receive thread whose
+            // loop finds a newer one here ends.
             receiveThread = new Thread(ReceiveMessagesThread);
             receiveThread.Start();
             monitorServicesThread = new Thread(MonitorServicesThread);
@@ -153,6 +154,7 @@ namespace Rtx64SystemTrayApp
                     return null;
                 }
 
+                controller.Dispose();
                 return serviceState;
             }
         }
@@ -213,9 +215,9 @@ namespace Rtx64SystemTrayApp
             // With the final else, this needs two passes in a row in a mixed state, about 10
             // seconds, before "transitioning too long" is reported.
             bool subWasRunning = true;
-            // niFooHere refers to the same object as ni. Setting its balloon fields changes the
-            // tray icon itself, and queuing it puts ni into the queue.
-            NotifyIcon niFooHere = ni;
+            // niFooHere only carries the monitor's balloon fields and is never shown. Queuing it
+            // queues a copy of those fields.
+            NotifyIcon niFooHere = new NotifyIcon();
             bool doesSubExist = false;
 
             // We only want Error messages once per boot cycle.
@@ -239,6 +241,7 @@ namespace Rtx64SystemTrayApp
 
             bool isLVSRequired = false;
             string rtxServerSrvStr = RtxServerService;
+            ServiceController drsController = new ServiceController(RtxDRSService);
 
             try
             {
@@ -348,7 +351,7 @@ namespace Rtx64SystemTrayApp
                         IsMessageBusDown = true;
                     }
                     else if (states_drs != ServiceControllerStatus.Running &&
-                        ServiceHelper.QueryStartMode(new ServiceController(RtxDRSService)) != (uint)ServiceStartMode.Disabled)
+                        ServiceHelper.QueryStartMode(drsController) != (uint)ServiceStartMode.Disabled)
                     {
                         niFooHere.BalloonTipIcon = ToolTipIcon.Error;
                         niFooHere.BalloonTipTitle = "RTX64 dongle recognition support is not available.";
@@ -400,8 +403,10 @@ namespace Rtx64SystemTrayApp
                             catch (Exception) { }
                         }
                     }
+                    // A server service that is not found here is not required (else the critical
+                    // branch above has run), so it does not keep the subsystem from running.
                     else if (states_hal == ServiceControllerStatus.Running && states_rtss == ServiceControllerStatus.Running &&
-                       states_rtxServer == ServiceControllerStatus.Running)
+                       (states_rtxServer == ServiceControllerStatus.Running || states_rtxServer == null))
                     {
                         ni.Text = "The RTX64 Subsystem is running.";
                         ni.Icon = Properties.Resources.SystemtrayStarted;
@@ -451,15 +456,18 @@ namespace Rtx64SystemTrayApp
                     }
                 }
             }
+            drsController.Dispose();
+            niFooHere.Dispose();
         }
 
         internal void AddToMessageQueue(NotifyIcon iconstate)
         {
             // The lock pairs with the one held around TryDequeue. ConcurrentQueue is itself safe
-            // for one enqueue at a time.
+            // for one enqueue at a time. The queue keeps a copy of the balloon fields, so the caller
+            // may change or dispose iconstate afterwards.
             lock (QueueLock)
             {
-                this._queuedMessages.Enqueue(iconstate);
+                this._queuedMessages.Enqueue(new NotifyIcon { BalloonTipIcon = iconstate.BalloonTipIcon, BalloonTipTitle = iconstate.BalloonTipTitle, BalloonTipText = iconstate.BalloonTipText });
             }
         }
 
@@ -479,11 +487,12 @@ namespace Rtx64SystemTrayApp
                         if (this._queuedMessages.TryDequeue(out NotifyIcon niObj))
                         {
                             // Only the fields are copied onto ni, because queued NotifyIcons are
-                            // carriers and never shown.
+                            // carriers and never shown. The carrier is disposed once shown.
                             ni.BalloonTipText = niObj.BalloonTipText;
                             ni.BalloonTipTitle = niObj.BalloonTipTitle;
                             ni.BalloonTipIcon = niObj.BalloonTipIcon;
                             ni.ShowBalloonTip(_ballonTimeoutInterval);
+                            niObj.Dispose();
 
                             //Update the last time a message was displayed
                             _lastTimeBallonWasDisplayed = DateTime.Now;
@@ -507,7 +516,7 @@ namespace Rtx64SystemTrayApp
             threadReady = true;
 
             // Message loop
-            while (!disposed && programIsRunning && !IsMessageBusDown)
+            while (!disposed && programIsRunning && !IsMessageBusDown && receiveThread == Thread.CurrentThread)
             {
                 NotifyIcon niFooHere = new NotifyIcon();
 
@@ -523,6 +532,7 @@ namespace Rtx64SystemTrayApp
                     // tries again. The monitor thread decides when the bus is down.
                     Thread.Sleep(5000);
                     MessageBusAPIs.RtmbClose();
+                    niFooHere.Dispose();
                     continue;
                 }
 
@@ -572,6 +582,8 @@ namespace Rtx64SystemTrayApp
                         AddToMessageQueue(niFooHere);
                         break;
                 }
+
+                niFooHere.Dispose();
             }
         }
 
